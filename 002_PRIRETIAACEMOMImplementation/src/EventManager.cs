@@ -637,7 +637,7 @@ namespace PRIRETIA.ACE.MOM.Implementation
 
         private void SendDispose()
         {
-            MOMTrace.WritetoTrace("Queue ReStart Message");
+            MOMTrace.WritetoTrace("Queue Dispose Message");
             EventItem e = new EventItem();
             e.CCCSender = null;
             e.Source = EventSource.System;

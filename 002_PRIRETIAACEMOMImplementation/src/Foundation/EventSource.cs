@@ -1,0 +1,9 @@
+namespace PRIRETIA.ACE.MOM.Foundation
+{
+    public enum EventSource
+    {
+        CCC,
+        CLI,
+        System
+    }
+}

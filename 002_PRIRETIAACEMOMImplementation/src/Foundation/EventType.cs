@@ -1,0 +1,18 @@
+namespace PRIRETIA.ACE.MOM.Foundation
+{
+    public enum EventType
+    {
+        Attached,
+        Detached,
+        StartComponent,
+        StopComponent,
+        Install,
+        ShutDown,
+        StopAllCCCs,
+        Quiesce,
+        Resume,
+        ReStart,
+        Dispose,
+        Rebuild
+    }
+}

@@ -1,0 +1,6 @@
+namespace PRIRETIA.ACE.MOM.Foundation
+{
+    public interface ICCC : ICCCConnect
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace PRIRETIA.ACE.MOM.Foundation
+{
+    public interface IMOMCLIConnect
+    {
+        void HandleCLICommand(string[] args);
+    }
+}

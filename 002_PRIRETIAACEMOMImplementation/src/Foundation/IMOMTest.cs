@@ -1,0 +1,7 @@
+namespace PRIRETIA.ACE.MOM.Foundation
+{
+    public interface IMOMTest
+    {
+        void ReceiveTestMessage(string[] message);
+    }
+}
