@@ -1,7 +1,7 @@
 /*
- * Stand-in, outside Windows, for the five Win32 calls of MOM.InstallProxy's RegistryNotification:
- * kernel32's CreateEvent, WaitForSingleObject and CloseHandle, advapi32's RegOpenKey and
- * RegNotifyChangeKeyValue. A key is a folder of Mono's machine registry
+ * Stand-in, outside Windows, for the six Win32 calls of MOM.InstallProxy's RegistryNotification:
+ * kernel32's CreateEvent, WaitForSingleObject and CloseHandle, advapi32's RegOpenKeyEx, RegCloseKey
+ * and RegNotifyChangeKeyValue. A key is a folder of Mono's machine registry
  * ($MONO_REGISTRY_PATH/LocalMachine, names lowercased), and Mono writes the key's values.xml
  * whenever one of its values is set; the event waits for that write with inotify.
  */
@@ -23,6 +23,7 @@
 #define WAIT_OBJECT_0 0
 #define WAIT_TIMEOUT 0x102
 #define WAIT_FAILED 0xFFFFFFFF
+#define KEY_WOW64_32KEY 0x0200
 
 typedef struct
 {
@@ -32,9 +33,9 @@ typedef struct
     const char *key;
 } Event;
 
-/* Only HKEY_LOCAL_MACHINE is served. As 64-bit Windows does for a 32-bit program, HKLM\SOFTWARE
-   is served from its Wow6432Node view. */
-intptr_t RegOpenKey(intptr_t key, const char *subKey, char **resultSubKey)
+/* Only HKEY_LOCAL_MACHINE is served, as to a 64-bit program: HKLM\SOFTWARE comes from its
+   Wow6432Node view only when samDesired asks for the 32-bit view. */
+int RegOpenKeyEx(intptr_t key, const char *subKey, int options, int samDesired, char **resultSubKey)
 {
     const char *store = getenv("MONO_REGISTRY_PATH");
     char name[PATH_MAX], path[PATH_MAX];
@@ -44,7 +45,7 @@ intptr_t RegOpenKey(intptr_t key, const char *subKey, char **resultSubKey)
     for (i = 0; subKey[i] && i < PATH_MAX - 1; i++)
         name[i] = subKey[i] == '\\' ? '/' : tolower((unsigned char)subKey[i]);
     name[i] = 0;
-    if (strncmp(name, "software", 8) == 0 && (name[8] == '/' || name[8] == 0)
+    if ((samDesired & KEY_WOW64_32KEY) && strncmp(name, "software", 8) == 0 && (name[8] == '/' || name[8] == 0)
         && strncmp(name + 8, "/wow6432node", 12) != 0)
         snprintf(path, sizeof path, "%s/LocalMachine/software/wow6432node%s",
                  store ? store : "/etc/mono/registry", name + 8);
@@ -54,6 +55,12 @@ intptr_t RegOpenKey(intptr_t key, const char *subKey, char **resultSubKey)
     if (stat(path, &st) != 0 || !S_ISDIR(st.st_mode))
         return ERROR_FILE_NOT_FOUND;
     *resultSubKey = strdup(path);
+    return 0;
+}
+
+int RegCloseKey(char *key)
+{
+    free(key);
     return 0;
 }
 
@@ -95,7 +102,7 @@ static int Watch(Event *ev, const char *dir)
     return found;
 }
 
-long RegNotifyChangeKeyValue(const char *key, int watchSubTree, int notifyFilter, Event *ev, int async)
+int RegNotifyChangeKeyValue(const char *key, int watchSubTree, int notifyFilter, Event *ev, int async)
 {
     if (key == NULL || ev == NULL || ev->fd < 0)
         return ERROR_INVALID_HANDLE;

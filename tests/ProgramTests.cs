@@ -12,6 +12,7 @@ namespace PRIRETIA.ACE.MOM.Tests
     public class ProgramTests
     {
         private static readonly string Bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "bin"));
+        // Only the 32-bit view's key, the one the proxy checks and must watch under 64-bit Mono.
         private const string InstallKey = @"SOFTWARE\Wow6432Node\PRIRETIA\ACE\Settings\MOM\Install";
 
         // Mono reads MONO_REGISTRY_PATH at this process's first registry call, which only these tests make.
