@@ -9,7 +9,7 @@ namespace PRIRETIA.ACE.MOM.Tests
 {
     public class EventManagerTests
     {
-        private class Client : ICCC
+        private class Client : ICCCConnect
         {
         }
 

@@ -124,9 +124,7 @@ namespace PRIRETIA.ACE.MOM.Implementation
             {
                 MOMTrace.WritetoTrace("Event Received: Attach from process# " + pid.ToString());
                 EventItem  item = new EventItem();
-                if(RemoteCCC is ICCC) item.CCCSender = RemoteCCC as ICCC;
-                else if (RemoteCCC != null)
-                    item.CCCSender = RemoteCCC;
+                item.CCCSender = RemoteCCC;
                 item.Source = EventSource.CCC;
                 item.Type = EventType.Attached;
                 item.PID = pid;
@@ -216,7 +214,7 @@ namespace PRIRETIA.ACE.MOM.Implementation
                             // path.
                             if (args.Length == 2)
                             {
-                                componentName = (string)args[1];
+                                componentName = args[1];
                                 SendInstall(componentName);
                             }
                             else

@@ -1,6 +1,0 @@
-namespace PRIRETIA.ACE.MOM.Foundation
-{
-    public interface ICCC : ICCCConnect
-    {
-    }
-}
