@@ -41,15 +41,15 @@ namespace PRIRETIA.ACE.MOM.InstallProxy
 		{
 			try
 			{
-				string InstDir = "mom.exe";
-				ProcessStartInfo startInfo = new ProcessStartInfo(InstDir);
-				Process momProxy = new Process();
-				momProxy.StartInfo = startInfo;
-				momProxy.Start();
+				string momFileName = "mom.exe";
+				ProcessStartInfo startInfo = new ProcessStartInfo(momFileName);
+				Process momProcess = new Process();
+				momProcess.StartInfo = startInfo;
+				momProcess.Start();
 				// Reading Id proves the process started before the handle is released; MOM keeps
 				// running after Close.
-				int results = momProxy.Id;
-				momProxy.Close();
+				int results = momProcess.Id;
+				momProcess.Close();
 			}
 			catch (System.ComponentModel.Win32Exception ewin32)
 			{
@@ -75,11 +75,9 @@ namespace PRIRETIA.ACE.MOM.InstallProxy
         private static readonly string Software_Wow6432Node_Name = @"software\wow6432node";
 		private bool IsRegistryKeyExist(string key)
 		{
-			var currentBit = IntPtr.Size;
-
 			// Replace software with wow6432node in key
 
-			if (currentBit == 8) // we are in 64bits 
+			if (IntPtr.Size == 8) // we are in 64bits 
 			{
 				// Lowercased with invariant culture so the match below ignores case; the registry
 				// treats names case-insensitively.

@@ -9,7 +9,7 @@ namespace PRIRETIA.ACE.MOM.InstallProxy
 	{
 		const int INFINITE = -1;
 		const long HKEY_LOCAL_MACHINE = 0x80000002;
-		const long REG_NOTIFY_CHANGE_LAST_SET = 0x00000004;
+		const int REG_NOTIFY_CHANGE_LAST_SET = 0x00000004;
 		// The 32-bit view, the one InstallProxy_Main checks for the key, also from a 64-bit process.
 		const int KEY_NOTIFY_WOW64_32KEY = 0x0010 | 0x0200;
 
@@ -35,7 +35,7 @@ namespace PRIRETIA.ACE.MOM.InstallProxy
 			// anywhere under the key.
 			if (error == 0)
 			{
-				error = RegNotifyChangeKeyValue(subKey, true, (int)REG_NOTIFY_CHANGE_LAST_SET, regEvent, true);
+				error = RegNotifyChangeKeyValue(subKey, true, REG_NOTIFY_CHANGE_LAST_SET, regEvent, true);
 			}
 			// INFINITE (-1) means the wait never times out.
 			if (error == 0)
