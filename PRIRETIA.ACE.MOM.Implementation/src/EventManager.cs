@@ -34,13 +34,13 @@ namespace PRIRETIA.ACE.MOM.Implementation
         /// All access goes through SyncRoot, because producers run on remoting, command-line and
         /// SystemEvents threads.
         /// </summary>
-        private Deque QueueManger_;
+        private Deque QueueManager_;
         readonly string InstallProxyPath = "MOM.InstallProxy.exe";
         private Object LockObject = new Object();
 
         public EventManager()
         {
-            QueueManger_ = new Deque();
+            QueueManager_ = new Deque();
         }
 
         #region IEventManager Members
@@ -67,11 +67,11 @@ namespace PRIRETIA.ACE.MOM.Implementation
         {
             EventItem retItem = null;
 
-            lock (QueueManger_.SyncRoot)
+            lock (QueueManager_.SyncRoot)
             {
-                if (QueueManger_.Count > 0)
+                if (QueueManager_.Count > 0)
                 {
-                    retItem = (EventItem)QueueManger_.PopFront();
+                    retItem = (EventItem)QueueManager_.PopFront();
                 }
                 else
                 {
@@ -87,13 +87,13 @@ namespace PRIRETIA.ACE.MOM.Implementation
         /// </summary>
         public int GetEventCount()
         {
-            int temp;
-            lock (QueueManger_.SyncRoot)
+            int count;
+            lock (QueueManager_.SyncRoot)
             {
-                temp = QueueManger_.Count;
+                count = QueueManager_.Count;
             }
 
-            return temp;
+            return count;
         }
 
         #endregion
@@ -391,9 +391,9 @@ namespace PRIRETIA.ACE.MOM.Implementation
         /// </summary>
         internal void PushEventBack(EventItem newEvent)
         {
-            lock (QueueManger_.SyncRoot)
+            lock (QueueManager_.SyncRoot)
             {
-                QueueManger_.PushBack(newEvent);
+                QueueManager_.PushBack(newEvent);
             }
         }
 
@@ -402,9 +402,9 @@ namespace PRIRETIA.ACE.MOM.Implementation
         /// </summary>
         internal void PushEventFront(EventItem newEvent)
         {
-            lock (QueueManger_.SyncRoot)
+            lock (QueueManager_.SyncRoot)
             {
-                QueueManger_.PushFront(newEvent);
+                QueueManager_.PushFront(newEvent);
             }
         }
 
